@@ -16,8 +16,9 @@ public class InMemoryCacheServiceWithLock : ICacheService
 
     /// <summary>
     /// One semaphore per key, created on first use and shared by every method that locks that key.
+    /// Users counts the callers holding or waiting on it; the last one to release removes it.
     /// </summary>
-    private readonly ConcurrentDictionary<object, SemaphoreSlim> _locks = new();
+    private readonly Dictionary<object, (SemaphoreSlim Semaphore, int Users)> _locks = new();
 
     public InMemoryCacheServiceWithLock(CacheSettings cacheSettings)
     {
@@ -27,7 +28,29 @@ public class InMemoryCacheServiceWithLock : ICacheService
 
     private SemaphoreSlim GetLock(object key)
     {
-        return _locks.GetOrAdd(key, k => new SemaphoreSlim(1, 1));
+        lock (_locks)
+        {
+            var (semaphore, users) = _locks.TryGetValue(key, out var entry) ? entry : (new SemaphoreSlim(1, 1), 0);
+            _locks[key] = (semaphore, users + 1);
+            return semaphore;
+        }
+    }
+
+    private void ReleaseLock(object key)
+    {
+        lock (_locks)
+        {
+            var (semaphore, users) = _locks[key];
+            semaphore.Release();
+            if (users == 1)
+            {
+                _locks.Remove(key);
+            }
+            else
+            {
+                _locks[key] = (semaphore, users - 1);
+            }
+        }
     }
 
     public async Task<TItem> GetOrCreate<TItem>(string key, Func<Task<TItem>> createEntry)
@@ -66,7 +89,7 @@ public class InMemoryCacheServiceWithLock : ICacheService
         }
         finally
         {
-            myLock.Release();
+            ReleaseLock(key);
         }
     }
 
@@ -107,7 +130,7 @@ public class InMemoryCacheServiceWithLock : ICacheService
         }
         finally
         {
-            myLock.Release();
+            ReleaseLock(key);
         }
     }
 
@@ -130,7 +153,7 @@ public class InMemoryCacheServiceWithLock : ICacheService
         }
         finally
         {
-            myLock.Release();
+            ReleaseLock(key);
         }
     }
 
@@ -145,7 +168,7 @@ public class InMemoryCacheServiceWithLock : ICacheService
         }
         finally
         {
-            myLock.Release();
+            ReleaseLock(key);
         }
     }
 
@@ -164,7 +187,7 @@ public class InMemoryCacheServiceWithLock : ICacheService
         }
         finally
         {
-            myLock.Release();
+            ReleaseLock(key);
         }
     }
 

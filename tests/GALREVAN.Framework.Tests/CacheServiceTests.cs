@@ -93,6 +93,11 @@ public class CacheServiceTests
 
         Assert.All(results, result => Assert.Equal("value", result));
         Assert.Equal(1, runs);
+
+        // No key lock is kept once no caller holds or waits for it.
+        await cache.Get<string>("missing");
+        var locks = typeof(InMemoryCacheServiceWithLock).GetField("_locks", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        Assert.Empty((System.Collections.IEnumerable)locks.GetValue(cache)!);
     }
 
     [Fact]
