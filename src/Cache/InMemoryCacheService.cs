@@ -122,25 +122,25 @@ public class InMemoryCacheService : ICacheService
     public Task<int> RemoveAllAsync(IEnumerable<string>? keys = default)
     {
         // Without keys, every current entry is removed via the reflected key list.
-        var _keys = keys ?? GetAllKeys();
+        var allKeys = keys ?? GetAllKeys();
 
-        foreach (var key in _keys)
+        foreach (var key in allKeys)
         {
             _cache.Remove(key);
         }
         // With caller keys, the count is how many keys were passed, not how many entries existed;
         // every key is counted even if absent.
-        return Task.FromResult(_keys.Count());
+        return Task.FromResult(allKeys.Count());
     }
     private IEnumerable<string> GetAllKeys()
     {
         var cacheEntries = _cache.GetType().GetProperty("EntriesCollection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_cache);
-        List<string> keysToRemove = new List<string>();
+        List<string> allKeys = new List<string>();
 
         foreach (var cacheItem in (dynamic)cacheEntries)
         {
-            keysToRemove.Add(cacheItem.GetType().GetProperty("Key").GetValue(cacheItem, null).ToString());
+            allKeys.Add(cacheItem.GetType().GetProperty("Key").GetValue(cacheItem, null).ToString());
         }
-        return keysToRemove;
+        return allKeys;
     }
 }
