@@ -204,12 +204,12 @@ public class InMemoryCacheServiceWithLock : ICacheService
     {
         // This reads a non-public property of MemoryCache through reflection. Each item in it
         // exposes a Key, which is compared as a string.
-        var coherentState = _cache.GetType().GetProperty(
+        var entriesCollectionProperty = _cache.GetType().GetProperty(
             "EntriesCollection",
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance
             );
 
-        var entriesCollection = coherentState.GetValue(_cache);
+        var entriesCollection = entriesCollectionProperty.GetValue(_cache);
 
         var cacheItemsToRemove = new List<string>();
 
@@ -247,12 +247,12 @@ public class InMemoryCacheServiceWithLock : ICacheService
 
     private IEnumerable<string> GetAllKeys()
     {
-        var coherentState = _cache.GetType().GetProperty(
+        var entriesCollectionProperty = _cache.GetType().GetProperty(
             "EntriesCollection",
             System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance
             );
 
-        var entriesCollection = coherentState.GetValue(_cache);
+        var entriesCollection = entriesCollectionProperty.GetValue(_cache);
         var cacheItems = new List<string>();
 
         foreach (var cacheItem in (System.Collections.IEnumerable)entriesCollection)
